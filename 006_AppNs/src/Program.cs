@@ -1,0 +1,32 @@
+using System;
+using System.Reflection;
+
+namespace AppNs
+{
+    class Program
+    {
+        static void Main( string[] args )
+        {
+            AppInfrastructure ai = new AppInfrastructure();
+
+            try
+            {
+                try
+                {
+                    // One slot longer than args so index 0 can hold the executable path, as a
+                    // native argv would.
+                    string[] _newArgs = new string[args.Length + 1];
+                    _newArgs[0] = Assembly.GetEntryAssembly().Location;  // Для аргументов - первым сделать исполняемый файл
+                    args.CopyTo( _newArgs, 1 );
+                    ai.RunApp( _newArgs );
+                }
+                catch (Exception)
+                {
+                }
+            }
+            finally
+            {
+            }
+        }
+    }
+}
