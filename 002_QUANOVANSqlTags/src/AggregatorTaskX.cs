@@ -23,6 +23,17 @@ namespace QUANOVAN.SqlTags {
     private readonly string _sqlTargetTable;
     private readonly string _shortTableName;
 
+    public AggregatorTaskX(AggregatorDomain domain, DataProcess dataProcess) {
+      _infr = AppInfrastructureBase.Instance;
+      _logService = _infr.LogService;
+      _domain = domain;
+      _dataProcess = dataProcess;
+      _processSettings = dataProcess.Settings;
+      _connection = dataProcess.Connection;
+      _sqlTargetTable = AggregatorDomain.GetFullSqlTableName(domain.Id);
+      _shortTableName = "[" + AggregatorDomain.GetTableName(domain.Id) + "]";
+    }
+
     #region Query
     /// <summary>
     /// Returns the levels sorted by span, finest first. A row is skipped if its unit does not
@@ -496,7 +507,7 @@ namespace QUANOVAN.SqlTags {
           "WHERE {0} >= @border1 AND {0} < @border2",
           columnBorder1)
       );
-      if (fromTi && (_infr.LoaderTargetTi.TargetOptions & LoaderTargetTiTargetOptions.UnreliableAsException) > 0) {
+      if (fromTi && (_infr.LoaderTargetTi.TargetOptions & TargetOptions.UnreliableAsException) > 0) {
         sql.AppendLine("AND (Flags & 0x01) = 0");
       }
       sql.AppendLine(

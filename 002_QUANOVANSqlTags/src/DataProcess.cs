@@ -293,7 +293,7 @@ namespace QUANOVAN.SqlTags
             {
                 // TryExecute returning true means the task did work, so the cycle repeats without
                 // sleeping; stopAll skips the remaining tasks for this cycle.
-                if (task.TryExecute(out stopAll))  // all tasks execution
+                if (task.TryExecute(ref stopAll))  // all tasks execution
                     continueNeeded = true;
                 if (stopAll)
                     break;

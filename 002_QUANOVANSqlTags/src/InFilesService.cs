@@ -69,6 +69,8 @@ namespace QUANOVAN.SqlTags
 
             _headerArr = new byte[c_recordHeaderSize];
             _recArr = new byte[c_maxRecordSize];
+
+            EnsureDirectory();
         }
 
         public int DirectoryScanPeriodInSeconds

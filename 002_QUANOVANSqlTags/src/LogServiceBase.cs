@@ -71,6 +71,7 @@ namespace QUANOVAN.SqlTags {
           toConsoleOnly = true;
           break;
         case OutputType.ConsoleAndFile:
+        case OutputType.ToFileOnly:
           toFile = true;
           break;
         default:

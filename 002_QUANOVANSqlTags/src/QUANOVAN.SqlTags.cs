@@ -24,6 +24,7 @@ namespace QUANOVAN.SqlTags
         None = 0,
         Flags = 1,
         FlagsHi = 2,
+        UnreliableAsException = 4,
     }
 
     /// <summary>
@@ -136,7 +137,8 @@ namespace QUANOVAN.SqlTags
     {
         Default,
         ConsoleOnly,
-        ConsoleAndFile
+        ConsoleAndFile,
+        ToFileOnly
     }
 
     public enum AppType

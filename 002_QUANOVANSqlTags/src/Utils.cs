@@ -94,7 +94,7 @@ namespace QUANOVAN.SqlTags
         /// from TimeSpan fields, so a negative span lands in the first branch. A day or more falls
         /// back to TimeSpan.ToString().
         /// </summary>
-        public static string SmartFormat(TimeSpan value)
+        public static string SmartFormat(this TimeSpan value)
         {
             if (value.TotalSeconds < 1)
                 return String.Format("{0:000} ms", value.Milliseconds);

@@ -22,7 +22,7 @@ namespace AppNs
 		{
 			// Settings are loaded first because the log service takes its debug mode and verbosity
 			// cap from them.
-			AppSettings appSettings = AppSettings.Create4ConsoleApp();
+			AppSettings appSettings = QUANOVAN.SqlTags.AppSettings.Create4ConsoleApp();
 			appSettings.Load();
 			base.AppSettings = appSettings;
 

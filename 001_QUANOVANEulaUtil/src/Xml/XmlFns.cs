@@ -107,7 +107,7 @@ namespace QUANOVAN.Eula.Util.Xml {
     /// 读取 element（节点）的值 
     /// </summary>
     /// <param name="pNode">节点</param>
-    public static string ReadElement(XmlNode pNode) {
+    public static string ReadElement(this XmlNode pNode) {
       if (pNode == null)
         return null;
       return pNode.InnerText;
@@ -115,7 +115,7 @@ namespace QUANOVAN.Eula.Util.Xml {
     /// <summary>
     /// A missing node or empty text returns false and sets the out value to default(TValue).
     /// </summary>
-    public static bool ReadElement<TValue>(XmlNode pNode, out TValue pValue) {
+    public static bool ReadElement<TValue>(this XmlNode pNode, out TValue pValue) {
       string vElValue = ReadElement(pNode);
       return TryConvert<TValue>(vElValue, out pValue);
     }
@@ -123,12 +123,12 @@ namespace QUANOVAN.Eula.Util.Xml {
     /// Any failure collapses to default(TValue), so a stored 0 and a missing node look the same to
     /// the caller.
     /// </summary>
-    public static TValue ReadElement<TValue>(XmlNode pNode) {
+    public static TValue ReadElement<TValue>(this XmlNode pNode) {
       TValue vValue;
       ReadElement<TValue>(pNode, out vValue);
       return vValue;
     }
-    public static TValue ReadElement<TValue>(XmlNode pNode, TValue pDefaultValue) {
+    public static TValue ReadElement<TValue>(this XmlNode pNode, TValue pDefaultValue) {
       TValue vValue;
       if (!ReadElement<TValue>(pNode, out vValue))
         return pDefaultValue;
@@ -140,7 +140,7 @@ namespace QUANOVAN.Eula.Util.Xml {
     /// </summary>
     /// <param name="pNode">节点</param>
     /// <param name="pAttributeName">属性名称</param>
-    public static string ReadAttribute(XmlNode pNode, string pAttributeName) {
+    public static string ReadAttribute(this XmlNode pNode, string pAttributeName) {
       if (pNode == null)
         return null;
       XmlNode xn = pNode.Attributes.GetNamedItem(pAttributeName);
@@ -148,7 +148,7 @@ namespace QUANOVAN.Eula.Util.Xml {
         return null;
       return xn.Value;
     }
-    public static bool TryReadAttribute<TValue>(XmlNode pNode, string pAttributeName, out TValue pValue) {
+    public static bool TryReadAttribute<TValue>(this XmlNode pNode, string pAttributeName, out TValue pValue) {
       string vElValue = ReadAttribute(pNode, pAttributeName);
       // An attribute that is present but empty is treated the same as a missing one.
       if (string.IsNullOrEmpty(vElValue)) {
@@ -157,12 +157,12 @@ namespace QUANOVAN.Eula.Util.Xml {
       }
       return TryConvert(vElValue, out pValue);
     }
-    public static TValue ReadAttribute<TValue>(XmlNode pNode, string pAttributeName) {
+    public static TValue ReadAttribute<TValue>(this XmlNode pNode, string pAttributeName) {
       TValue vValue;
       TryReadAttribute(pNode, pAttributeName, out vValue);
       return vValue;
     }
-    public static TValue ReadAttribute<TValue>(XmlNode pNode, string pAttributeName, TValue pDefaultValue) {
+    public static TValue ReadAttribute<TValue>(this XmlNode pNode, string pAttributeName, TValue pDefaultValue) {
       TValue vValue;
       if (!TryReadAttribute(pNode, pAttributeName, out vValue))
         return pDefaultValue;
