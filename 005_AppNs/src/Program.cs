@@ -98,7 +98,7 @@ namespace AppNs
         }
 
         string _tmcPipeName;
-        Wraps.TRACE_ITEM_STORAGE _tis;
+        TRACE_ITEM_STORAGE _tis;
         IntPtr _buff1 = IntPtr.Zero;
         IntPtr _buff2 = IntPtr.Zero;
         uint hStartEvent, hStopEvent;
@@ -130,7 +130,7 @@ namespace AppNs
             try
             {
                 //Create and load the settings collection
-                AppSettings s = AppSettings.Create4TmsTask(_tmcPipeName);
+                AppSettings s = QUANOVAN.SqlTags.AppSettings.Create4TmsTask(_tmcPipeName);
                 s.Load();
                 AppSettings = s;
 
@@ -142,7 +142,7 @@ namespace AppNs
 
                 //Windows GUI for task execution status
                 CfShare.strac_SetConsoleDebug(false);
-                _tis = new Wraps.TRACE_ITEM_STORAGE();
+                _tis = new TRACE_ITEM_STORAGE();
                 _buff1 = Marshal.StringToCoTaskMemAnsi("Tag files to SQL");
                 _buff2 = Marshal.StringToCoTaskMemAnsi(", TM Server >> SQL");
                 bool got = CfShare.strac_AllocServer(ref _tis,
@@ -151,7 +151,7 @@ namespace AppNs
                     ThrowError("!strac_AllocServer");
 
                 //Set state=initializing
-                CfShare.strac_SetServerState(ref _tis, 0);
+                CfShare.strac_SetServerState(ref _tis, SERVER_STATE_MSG.SSM_STARTING);
 
                 hStartEvent = 0;
                 hStopEvent = 0;
@@ -173,7 +173,7 @@ namespace AppNs
                     ThrowError("Couldn't fire start event!");
 
                 CfShare.m_printf("Задача запущена\n");
-                CfShare.strac_SetServerState(ref _tis, 1);
+                CfShare.strac_SetServerState(ref _tis, SERVER_STATE_MSG.SSM_RUNNING);
 
                 // Console output stays off until registration and the start signal have succeeded.
                 // Until then LogService.WriteToConsole returns without printing.
@@ -185,16 +185,16 @@ namespace AppNs
                     RunMainCycle();
 
                     int procId = Process.GetCurrentProcess().Id;
-                    LogService.Write(MessageType.Debug, OutputType.LogFile
+                    LogService.Write(MessageType.Information, OutputType.ToFileOnly
                       , String.Format("Application is stopped. ProcessId={0}", procId), null, false, 0);
                 }
                 finally
                 {
                     CfShare.m_printf("Задача остановлена\n");
                     // This runs even when the worker setup or the main cycle throws, so the
-                    // reported state always moves from 1 to 2 once the task has reported itself
-                    // started.
-                    CfShare.strac_SetServerState(ref _tis, 2);
+                    // reported state always moves from SSM_RUNNING to SSM_STOPPED once the task
+                    // has reported itself started.
+                    CfShare.strac_SetServerState(ref _tis, SERVER_STATE_MSG.SSM_STOPPED);
                 }
 
             }
@@ -203,7 +203,7 @@ namespace AppNs
                 // This can fail before LogService is assigned, for example while the settings are
                 // loading, so the error then goes straight to the console.
                 if(LogService != null)
-                    LogService.Write(MessageType.Error, OutputType.LogFile
+                    LogService.Write(MessageType.Error, OutputType.ToFileOnly
                       , ExceptionFns.ParseException(exc, true), null, false, 0);
                 else
                     CfShare.e_printf(ExceptionFns.ParseException(exc, true) + "\n");
@@ -252,7 +252,7 @@ namespace AppNs
         void ThrowError(string message)
         {
             if(LogService != null)
-                LogService.Write(MessageType.Error, OutputType.LogFile, message, null, false, 0);
+                LogService.Write(MessageType.Error, OutputType.ToFileOnly, message, null, false, 0);
             // The message is logged before the throw, so the outer catch may write the same error
             // a second time.
             throw new Exception(message);
