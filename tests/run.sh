@@ -12,8 +12,7 @@ if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:87
   sleep 1
 fi
-runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
-mono "$runner" tests/bin/Debug/net48/TagsToSql.Tests.dll -parallel none -xml tests/bin/results.xml
+mono tests/bin/Debug/net48/xunit.console.exe tests/bin/Debug/net48/TagsToSql.Tests.dll -noappdomain -parallel none -xml tests/bin/results.xml
 rc=$?
 python3 - <<'PY'
 import xml.etree.ElementTree as ET

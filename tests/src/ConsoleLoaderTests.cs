@@ -1,0 +1,82 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using QUANOVAN.SqlTags;
+using Xunit;
+
+namespace TagsToSql.Tests {
+  /// <summary>
+  /// The console loader (004) run as a user runs it, on a database made by the window's code.
+  /// </summary>
+  public class ConsoleLoaderTests {
+    static readonly DateTime T0 = new DateTime(2026, 1, 1);
+
+    /// <summary>
+    /// A database from "Создать / Дополнить БД" with the levels 1 sec, 1 min, 1 hour, 1 day and
+    /// 1 month (ids 1 to 5) made by the window's AggrDef code.
+    /// </summary>
+    public static string NewDb(int? depthInDays = null) {
+      string db = Env.NewDbName("load");
+      Window.CreateDb(db);
+      using (var c = new SqlConnection(Env.ConnectionString(db))) {
+        c.Open();
+        var units = new[] { TimeUnit.Sec, TimeUnit.Min, TimeUnit.Hour, TimeUnit.Day, TimeUnit.Month };
+        for (int i = 0; i < units.Length; i++) {
+          AppNs.MainForm.InsertSqlRowOfAggrDef(c, i + 1, units[i], 1, depthInDays);
+          AppNs.MainForm.CreateSqlTableOfAggr(c, i + 1);
+        }
+      }
+      return db;
+    }
+
+    /// <summary>
+    /// Analog values k at T0 + k * 6 h for k = 0..240, an accumulator, a status record and one
+    /// analog record with a bad checksum.
+    /// </summary>
+    public static Dtmx TwoMonths() {
+      var f = new Dtmx().Status(Dtmx.Tma(1, 2, 10), T0, 0x00030001, 1, 7).Analog(Dtmx.Tma(1, 2, 11), T0, 0, -5f, badChecksum: true);
+      for (int k = 0; k <= 240; k++) f.Analog(Dtmx.Tma(1, 2, 11), T0.AddHours(6 * k), 0, k);
+      return f.Analog(Dtmx.Tma(1, 2, 12), T0.AddHours(1), 0, 3f, type: 3);
+    }
+
+    static object[] Row(string db, string sql) { return Env.Rows(db, sql).Single(); }
+
+    [Fact]
+    public void StartLoadsFilesAggregatesAndLogs() {
+      string db = NewDb();
+      using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db)) {
+        string file = TwoMonths().Save(run.InFiles, 1);
+        run.WaitUntil(() => Env.Scalar(db, "SELECT LoadedBorder2 FROM AggrDef WHERE Id=5") is DateTime);
+        Assert.False(File.Exists(file));
+        run.WaitFor("Для получения справки нажмите <Enter>");
+        Assert.Contains("Process is started", run.Output);
+        Assert.Contains("ExtraProcess is started", run.Output);
+        Assert.Contains("Запись забракована (chks)", run.Output);
+
+        Assert.Equal(242, Env.Count(db, "dbo.TagsTI"));
+        Assert.Equal(0, Env.Count(db, "dbo.TagsTI WHERE fileId <> 1 OR Value < 0"));
+        Assert.Equal(new object[] { T0, T0, (byte)1, (byte)2, (short)10, (byte)1, (short)1, (short)3, (short)7, 1 },
+          Row(db, "SELECT Dt, FixDt, Ch, RTU, Point, Value, Flags, FlagsHi, S2, fileId FROM dbo.TagsTS"));
+        Assert.Equal(new object[] { T0.AddSeconds(5), new DateTime(2026, 3, 1, 23, 59, 55), DBNull.Value, DBNull.Value },
+          Row(db, "SELECT LoadedBorder1, LoadedBorder2, LoadingFileStage, LoadingFileID FROM Settings"));
+
+        // 1 sec holds the records inside the borders; each coarser level only whole periods.
+        Assert.Equal(240, Env.Count(db, "dbo.TagsAggr1"));
+        Assert.Equal(new object[] { new DateTime(2026, 2, 1), 124f, 235f, 179.5f },
+          Row(db, "SELECT Border1, ValueMin, ValueMax, ValueAvg FROM dbo.TagsAggr5 WHERE Point = 11"));
+        Assert.Equal(new object[] { new DateTime(2026, 2, 1), new DateTime(2026, 3, 1) },
+          Row(db, "SELECT LoadedBorder1, LoadedBorder2 FROM AggrDef WHERE Id = 5"));
+        Assert.Equal(new object[] { new DateTime(2026, 1, 2), 4f, 7f, 5.5f },
+          Row(db, "SELECT Border1, ValueMin, ValueMax, ValueAvg FROM dbo.TagsAggr4 WHERE Point = 11 AND Border1 = '2026-01-02T00:00:00'"));
+
+        run.Send("exit");
+        Assert.True(run.WaitForExit(30), run.Output);
+        string log = File.ReadAllText(Path.Combine(run.Dir, "Log", DateTime.Now.ToString("yyyyMM") + ".txt"), System.Text.Encoding.GetEncoding(1251));
+        Assert.Contains("Application is starting", log);
+        Assert.Contains("[TagsTI] Loaded 242 rows", log);
+        Assert.Contains("Application is stopped", log);
+      }
+    }
+  }
+}
