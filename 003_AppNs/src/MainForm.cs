@@ -22,7 +22,7 @@ namespace AppNs
         /// every handler relies on them being present.
         /// </summary>
         private AppInfrastructure _infr;
-        private AppSettingsEx _appSettings;
+        private AppSettings _appSettings;
         /// <summary>
         /// Unmanaged block handed to the record deserializers. It is allocated at the start of each
         /// test run and freed in that run's finally block, so it is valid only while a read loop is
@@ -50,7 +50,7 @@ namespace AppNs
             // _appSettings and _infr.AppSettings refer to the same instance after this block. Some
             // handlers read one and some read the other, so both must stay assigned together.
             _infr = AppInfrastructure.Instance;
-            _appSettings = new AppSettingsEx();
+            _appSettings = AppSettings.Create4UiApp();
             _appSettings.Load();
             _infr.AppSettings = _appSettings;
 
@@ -828,7 +828,7 @@ namespace AppNs
                 for (int i = 0; i < len; i++) chks2 += _recArr[i];
                 if (chks2 != chks)
                 {
-                    File.AppendAllText(_testLogFilePath, "Запись забракована (chks)\\r\\n", Encoding.GetEncoding(1251));
+                    File.AppendAllText(_testLogFilePath, "Запись забракована (chks)\r\n", Encoding.GetEncoding(1251));
                     continue;
                 }
                 

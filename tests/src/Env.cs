@@ -89,17 +89,21 @@ namespace TagsToSql.Tests {
             texts.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
             f.Close();
           }
-          else answer(f);
+          else if (answer != null) answer(f);
+          else f.Close();
         }
       };
       timer.Start();
       try { ((Button)form.Controls.Find(buttonName, true)[0]).PerformClick(); }
-      finally { timer.Stop(); timer.Dispose(); }
+      finally {
+        timer.Stop(); timer.Dispose();
+        foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Close();
+      }
       return texts;
     }
 
     public static T Find<T>(Control parent, Func<T, bool> match = null) where T : Control {
-      return parent.Controls.Find("", true).OfType<T>().Concat(All(parent).OfType<T>()).First(c => match == null || match(c));
+      return All(parent).OfType<T>().First(c => match == null || match(c));
     }
 
     static IEnumerable<Control> All(Control parent) {
