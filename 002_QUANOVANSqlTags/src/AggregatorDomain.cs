@@ -145,30 +145,13 @@ namespace QUANOVAN.SqlTags
         }
 
         /// <summary>
-        /// Deletes the rows older than DepthInDays, counted back from yesterday's midnight as
-        /// LoaderDomain does; no depth, or one of zero or less, keeps every row.
+        /// Deletes the rows older than DepthInDays as LoaderDomain does for its tables; no depth
+        /// keeps every row.
         /// </summary>
         public void TruncateOldData(SqlConnection connection)
         {
-            if (!DepthInDays.HasValue || DepthInDays.Value <= 0)
-                return;
-
-            var t0 = DateTime.Now;
-            var ai = AppInfrastructureBase.Instance;
-            var border = DateTime.Today.AddDays(-1).AddDays(-DepthInDays.Value);
-            var fullSqlTableName = GetFullSqlTableName(Id);
-            var cmd = new SqlCommand("DELETE " + fullSqlTableName + " WHERE Border1 < @border", connection)
-                          {
-                              CommandTimeout = ai.AppSettings.CommandTimeoutInSec
-                          };
-            cmd.Parameters.Add("@border", System.Data.SqlDbType.DateTime).Value = border;
-            var rowsAffected = cmd.ExecuteNonQuery();
-
-            ai.LogService.Write(
-                MessageType.Information,
-                OutputType.ConsoleAndFile,
-                string.Format("{0} truncated {1} rows, timespan={2}", fullSqlTableName, rowsAffected, DateTime.Now.Subtract(t0))
-                );
+            if (DepthInDays.HasValue)
+                LoaderDomain.TruncateOldData(connection, DepthInDays.Value, GetFullSqlTableName(Id), "Border1");
         }
     }
 }

@@ -33,11 +33,15 @@ namespace QUANOVAN.SqlTags
         {
             var ai = AppInfrastructureBase.Instance;
             // The TI table is purged before the TS table, each with its own depth.
-            TruncateOldData(connection, ai.AppSettings.TruncateTiDepthInDays, "dbo.TagsTI");
-            TruncateOldData(connection, ai.AppSettings.TruncateTsDepthInDays, "dbo.TagsTS");
+            TruncateOldData(connection, ai.AppSettings.TruncateTiDepthInDays, "dbo.TagsTI", "Dt");
+            TruncateOldData(connection, ai.AppSettings.TruncateTsDepthInDays, "dbo.TagsTS", "Dt");
         }
 
-        private static void TruncateOldData(SqlConnection connection, int depthInDays, string fullSqlTableName)
+        /// <summary>
+        /// Deletes the rows of the table whose dateColumn is older than the depth; aggregation
+        /// levels purge their tables through this too.
+        /// </summary>
+        internal static void TruncateOldData(SqlConnection connection, int depthInDays, string fullSqlTableName, string dateColumn)
         {
             // A depth of zero or less disables purging for that table.
             if (depthInDays <= 0)
@@ -51,7 +55,7 @@ namespace QUANOVAN.SqlTags
             var yesterday = DateTime.Today;
             yesterday = yesterday.AddDays(-1);
             var border = yesterday.AddDays(-depthInDays);
-            var exactSql = "DELETE " + fullSqlTableName + " WHERE Dt < @border";
+            var exactSql = "DELETE " + fullSqlTableName + " WHERE " + dateColumn + " < @border";
             var cmd = new SqlCommand(exactSql, connection)
                           {
                               CommandTimeout = ai.AppSettings.CommandTimeoutInSec
