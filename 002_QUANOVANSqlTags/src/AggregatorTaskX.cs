@@ -58,12 +58,14 @@ namespace QUANOVAN.SqlTags {
             LoadedBorder1 = DbValueConvert.ToNullableDateTime(reader.GetValue(i++)),
             LoadedBorder2 = DbValueConvert.ToNullableDateTime(reader.GetValue(i++))
           };
-          var srcPeriod = DbValueConvert.ToInt(reader.GetValue(i++), 0);
-          var srcUnit = Utils.DeserializeTimeUnit(DbValueConvert.ToString(reader.GetValue(i++), null));
+          // The SELECT returns six columns; the source and capacity columns are read only when a
+          // reader has them, and are otherwise taken as empty.
+          var srcPeriod = DbValueConvert.ToInt(i < reader.FieldCount ? reader.GetValue(i++) : null, 0);
+          var srcUnit = Utils.DeserializeTimeUnit(DbValueConvert.ToString(i < reader.FieldCount ? reader.GetValue(i++) : null, null));
           // Rows with an unrecognised span unit are dropped.
           if (aggrSettings.SpanUnit == TimeUnit.Unknown) continue;
 
-          var capacityPerDay = DbValueConvert.ToDouble(reader.GetValue(i++), 0);
+          var capacityPerDay = DbValueConvert.ToDouble(i < reader.FieldCount ? reader.GetValue(i++) : null, 0);
 
           if (aggrSettings.SpanValue <= 0) continue;
           if (!aggrSettings.TryInitialize()) continue;
@@ -447,9 +449,9 @@ namespace QUANOVAN.SqlTags {
         : string.Format("SELECT {0} as Border1, Ch, RTU, Point, Min(ValueMin) as ValueMin, Max(ValueMax) as ValueMax, Avg(ValueAvg) as ValueAvg FROM {1}", borderExpr, sourceTable)
       );
       sql2.AppendLine(string.Format("WHERE {0} >= @border1 AND {0} < @border2", borderExpr));
-      // Aggregated rows with ValueAvg 0 are left out of min/max/avg, which includes rows written
-      // with 0 for all-unreliable groups.
-      sql2.AppendLine(fromTi ? "AND (Flags & 0x01) = 0" : "AND ValueAvg <> 0");
+      // Aggregated rows written with 0 for all-unreliable groups are left out of min/max/avg; a
+      // reliable row counts whatever its values.
+      sql2.AppendLine(fromTi ? "AND (Flags & 0x01) = 0" : "AND (Unreliable = 0 OR ValueAvg <> 0)");
       sql2.AppendLine(string.Format("GROUP BY {0}, Ch, RTU, Point", borderExpr));
 
       var result = new StringBuilder();

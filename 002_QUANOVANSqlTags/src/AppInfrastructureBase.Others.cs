@@ -311,8 +311,9 @@ namespace QUANOVAN.SqlTags
             CommonUtils.Dispose(_loaderTargetTi);
             CommonUtils.Dispose(_loaderTargetTs);
 
-            // Assumes initialization created the main process; disposing before that throws.
-            _dataProcess.Dispose();
+            // The processes exist only once initialization got that far.
+            if (_dataProcess != null)
+                _dataProcess.Dispose();
             if (_extraDataProcess != null)
                 _extraDataProcess.Dispose();
 

@@ -303,7 +303,7 @@ namespace QUANOVAN.SqlTags
                     throw new Exception("_AF.xml is wrong");
 
                 node = desiredNode.SelectSingleNode("connection");
-                mConnectionString = node.InnerText;
+                mConnectionString = node.ReadElement();
             }
 
             //Main Section
@@ -350,30 +350,27 @@ namespace QUANOVAN.SqlTags
             innerNode = pSectionNode.SelectSingleNode("dbAutoTruncate");
             if (null != innerNode)
             {
-                // The truncate settings are only read when enabled. Otherwise the hour and depths
-                // keep their previous values.
+                // The hour and depths are read whether or not truncation is enabled, so a save
+                // writes them back as they were.
                 this.IsDbAutoTruncate = innerNode.ReadAttribute("enabled", false);
-                if (this.IsDbAutoTruncate)
+                var i = innerNode.ReadAttribute("startHour", 0);
+                // An hour outside 0..23 falls back to 0.
+                this.TruncateStartHour = (i < 0 || i > 23) ? (byte) 0 : (byte)i;
+                var nodeList = innerNode.SelectNodes("table");
+                if (null != nodeList)
                 {
-                    var i = innerNode.ReadAttribute("startHour", 0);
-                    // An hour outside 0..23 falls back to 0.
-                    this.TruncateStartHour = (i < 0 || i > 23) ? (byte) 0 : (byte)i;
-                    var nodeList = innerNode.SelectNodes("table");
-                    if (null != nodeList)
+                    foreach (XmlNode node in nodeList)
                     {
-                        foreach (XmlNode node in nodeList)
+                        // The alias is matched case-insensitively and unknown aliases are
+                        // skipped. When an alias repeats, the last one wins.
+                        string alias = node.ReadAttribute("alias", "").ToLower();
+                        if (alias == "ts")
                         {
-                            // The alias is matched case-insensitively and unknown aliases are
-                            // skipped. When an alias repeats, the last one wins.
-                            string alias = node.ReadAttribute("alias", "").ToLower();
-                            if (alias == "ts")
-                            {
-                                TruncateTsDepthInDays = node.ReadAttribute("depthInDays", 0);
-                            }
-                            else if (alias == "ti")
-                            {
-                                TruncateTiDepthInDays = node.ReadAttribute("depthInDays", 0);
-                            }
+                            TruncateTsDepthInDays = node.ReadAttribute("depthInDays", 0);
+                        }
+                        else if (alias == "ti")
+                        {
+                            TruncateTiDepthInDays = node.ReadAttribute("depthInDays", 0);
                         }
                     }
                 }
@@ -412,7 +409,7 @@ namespace QUANOVAN.SqlTags
                 // Only the first three letters of the prefix count, in any case. CUR resolves
                 // against the current working directory and BIN against the application base. Any
                 // other prefix returns the remainder unresolved.
-                switch (prefix.Substring(0, 3).ToUpper())
+                switch ((prefix.Length > 3 ? prefix.Substring(0, 3) : prefix).ToUpper())
                 {
                     case "CUR":
                         return Path.GetFullPath(path);

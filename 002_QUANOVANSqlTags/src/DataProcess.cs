@@ -97,8 +97,9 @@ namespace QUANOVAN.SqlTags
                           Name = "DataProcess" + (++_runtimeNum),
                           Priority = ThreadPriority.AboveNormal // higher priority
                       };
-            _thread.Start();
+            // Set before the worker runs, so a worker that ends at once leaves it false.
             _isStarted = true;
+            _thread.Start();
         }
 
         /// <summary>Stop the main thread in a natural way.

@@ -49,9 +49,9 @@ namespace QUANOVAN.SqlTags
         Name = "ExtraDataProcess" + (++ExtraDataProcess._runtimeNum).ToString(),
         Priority = ThreadPriority.AboveNormal
       };
-      _thread.Start();
-
+      // Set before the worker runs, so a worker that ends at once leaves it false.
       _isStarted = true;
+      _thread.Start();
     }
 
     public void Stop()

@@ -132,8 +132,10 @@ namespace QUANOVAN.SqlTags
                 catch (Exception)
                 {
                     // Deletes any rows already written for this file and resets the stage before
-                    // rethrowing, so the next run starts clean.
-                    RollbackLoad(_shortFileId);
+                    // rethrowing, so the next run starts clean. Once the file is registered as
+                    // loaded its rows stay, and the next run finishes the file's removal.
+                    if (_loaderDomain.LoadingFileStage != LoadingFileStage.SqlLoaded)
+                        RollbackLoad(_shortFileId);
                     throw;
                 }
 

@@ -74,6 +74,11 @@ namespace QUANOVAN.SqlTags {
         case OutputType.ToFileOnly:
           toFile = true;
           break;
+        case OutputType.Default:
+          // Console, file and event log.
+          toFile = true;
+          toEventLog = true;
+          break;
         default:
           break;
       }
@@ -254,7 +259,7 @@ namespace QUANOVAN.SqlTags {
     }
 
     /// <summary>
-    /// After a failed write it logs the error, recreates the directory and retries once. An
+    /// After a failed write it recreates the directory, logs the error and retries once. An
     /// exception from the retry reaches the caller.
     /// </summary>
     protected void TryWriteToFile(string line, IList<string> extraLines) {
@@ -270,8 +275,8 @@ namespace QUANOVAN.SqlTags {
         _logFile.WriteLine(line, extraLines);
       }
       catch (Exception e) {
-        _logFile.WriteLine(e.Message, null);
         _logFile.EnsureDirectory();
+        _logFile.WriteLine(e.Message, null);
         _logFile.WriteLine(line, extraLines);
       }
     }
@@ -282,9 +287,11 @@ namespace QUANOVAN.SqlTags {
     /// Reset to null so that a later event-log write opens a new EventLog.
     /// </summary>
     public void OnDisposing() {
-      if (_eventLog != null) {
-        _eventLog.Dispose();
-        _eventLog = null;
+      lock (LockThis) {
+        if (_eventLog != null) {
+          _eventLog.Dispose();
+          _eventLog = null;
+        }
       }
     }
     #endregion

@@ -46,7 +46,8 @@ namespace TagsToSql.Tests {
     public void StartLoadsFilesAggregatesAndLogs() {
       string db = NewDb();
       using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db)) {
-        string file = TwoMonths().Save(run.InFiles, 1);
+        // Point 13 has a reliable second whose average is 0.
+        string file = TwoMonths().Analog(Dtmx.Tma(1, 2, 13), T0.AddHours(1), 0, -2f).Analog(Dtmx.Tma(1, 2, 13), T0.AddHours(1), 0, 2f).Save(run.InFiles, 1);
         run.WaitUntil(() => Env.Scalar(db, "SELECT LoadedBorder2 FROM AggrDef WHERE Id=5") is DateTime);
         Assert.False(File.Exists(file));
         run.WaitFor("Для получения справки нажмите <Enter>");
@@ -54,15 +55,17 @@ namespace TagsToSql.Tests {
         Assert.Contains("ExtraProcess is started", run.Output);
         Assert.Contains("Запись забракована (chks)", run.Output);
 
-        Assert.Equal(242, Env.Count(db, "dbo.TagsTI"));
-        Assert.Equal(0, Env.Count(db, "dbo.TagsTI WHERE fileId <> 1 OR Value < 0"));
+        Assert.Equal(244, Env.Count(db, "dbo.TagsTI"));
+        Assert.Equal(0, Env.Count(db, "dbo.TagsTI WHERE fileId <> 1 OR Value = -5"));
         Assert.Equal(new object[] { T0, T0, (byte)1, (byte)2, (short)10, (byte)1, (short)1, (short)3, (short)7, 1 },
           Row(db, "SELECT Dt, FixDt, Ch, RTU, Point, Value, Flags, FlagsHi, S2, fileId FROM dbo.TagsTS"));
         Assert.Equal(new object[] { T0.AddSeconds(5), new DateTime(2026, 3, 1, 23, 59, 55), DBNull.Value, DBNull.Value },
           Row(db, "SELECT LoadedBorder1, LoadedBorder2, LoadingFileStage, LoadingFileID FROM Settings"));
 
         // 1 sec holds the records inside the borders; each coarser level only whole periods.
-        Assert.Equal(240, Env.Count(db, "dbo.TagsAggr1"));
+        Assert.Equal(241, Env.Count(db, "dbo.TagsAggr1"));
+        Assert.Equal(new object[] { -2f, 2f, 0f },
+          Row(db, "SELECT ValueMin, ValueMax, ValueAvg FROM dbo.TagsAggr2 WHERE Point = 13"));
         Assert.Equal(new object[] { new DateTime(2026, 2, 1), 124f, 235f, 179.5f },
           Row(db, "SELECT Border1, ValueMin, ValueMax, ValueAvg FROM dbo.TagsAggr5 WHERE Point = 11"));
         Assert.Equal(new object[] { new DateTime(2026, 2, 1), new DateTime(2026, 3, 1) },
@@ -70,12 +73,15 @@ namespace TagsToSql.Tests {
         Assert.Equal(new object[] { new DateTime(2026, 1, 2), 4f, 7f, 5.5f },
           Row(db, "SELECT Border1, ValueMin, ValueMax, ValueAvg FROM dbo.TagsAggr4 WHERE Point = 11 AND Border1 = '2026-01-02T00:00:00'"));
 
+        string logFile = Path.Combine(run.Dir, "Log", DateTime.Now.ToString("yyyyMM") + ".txt");
+        string log = File.ReadAllText(logFile, System.Text.Encoding.GetEncoding(1251));
+        Assert.Contains("Application is starting", log);
+        Assert.Contains("[TagsTI] Loaded 244 rows", log);
+        // A Log folder deleted while the loader runs is made again.
+        Directory.Delete(Path.GetDirectoryName(logFile), true);
         run.Send("exit");
         Assert.True(run.WaitForExit(30), run.Output);
-        string log = File.ReadAllText(Path.Combine(run.Dir, "Log", DateTime.Now.ToString("yyyyMM") + ".txt"), System.Text.Encoding.GetEncoding(1251));
-        Assert.Contains("Application is starting", log);
-        Assert.Contains("[TagsTI] Loaded 242 rows", log);
-        Assert.Contains("Application is stopped", log);
+        Assert.Contains("Application is stopped", File.ReadAllText(logFile, System.Text.Encoding.GetEncoding(1251)));
       }
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
+using QUANOVAN.Eula.Util.Xml;
 using QUANOVAN.SqlTags;
 using Xunit;
 
@@ -137,6 +138,40 @@ namespace TagsToSql.Tests {
       Assert.Equal(0xFUL, _files.FileId);
       Assert.Single(list);
       Assert.Equal(1, list[0].Point);
+    }
+  }
+
+  public class XmlFnsTests {
+    [Fact]
+    public void LookupsStayUnderTheGivenParentAndWideNumbersKeepTheirValue() {
+      var doc = new XmlDocument();
+      doc.LoadXml("<root><a><v value='1'/><field name='f'/></a><b/></root>");
+      XmlNode a = doc.SelectSingleNode("/root/a"), b = doc.SelectSingleNode("/root/b");
+      Assert.Null(XmlFns.ReadValue(doc, b, "v"));
+      XmlFns.WriteValue(doc, b, "v", "2");
+      Assert.Equal("1", XmlFns.ReadValue(doc, a, "v"));
+      Assert.Equal("2", XmlFns.ReadValue(doc, b, "v"));
+      Assert.Same(b, XmlFns.CreateOrGetFieldNodeByName(doc, "f", b).ParentNode);
+      Assert.Equal(2, doc.SelectNodes("//field").Count);
+
+      doc.LoadXml("<n long='5000000000' dec='1.25'/>");
+      Assert.Equal(5000000000L, doc.DocumentElement.ReadAttribute<long>("long"));
+      Assert.Equal(1.25m, doc.DocumentElement.ReadAttribute<decimal>("dec"));
+    }
+  }
+
+  public class LogTests {
+    [Fact]
+    public void DefaultOutputReachesTheFileAlsoAfterItsFolderIsGone() {
+      new AppInfrastructureBase { AppSettings = new AppSettings(AppType.ConsoleApp) { ProcessName = "tagsToSqlTests" } };
+      var log = new LogServiceBase();
+      string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
+      log.WriteError("first error", null);
+      Directory.Delete(dir, true);
+      log.WriteWarning("second warning", new[] { "extra line" });
+      string text = File.ReadAllText(Path.Combine(dir, DateTime.Now.ToString("yyyyMM") + ".txt"), System.Text.Encoding.GetEncoding(1251));
+      Assert.Contains("second warning", text);
+      Assert.Contains("extra line", text);
     }
   }
 

@@ -42,6 +42,12 @@ namespace TagsToSql.Tests {
       Assert.Equal("5000", doc.SelectSingleNode("//tagsToSql/@bulkRowCount").Value);
       Assert.Equal("0", doc.SelectSingleNode("//dbAutoTruncate/@enabled").Value);
       Assert.Equal("365", doc.SelectSingleNode("//dbAutoTruncate/table[@alias='ti']/@depthInDays").Value);
+      // Saved while truncation is off, the hour and depths stay as the file has them.
+      using (var form = Window.Open(db, d => ((XmlElement)d.SelectSingleNode("//dbAutoTruncate")).SetAttribute("enabled", "0")))
+        Window.Click(form, "editSettingsButton", dialog => ButtonOf(dialog, "OK").PerformClick());
+      doc.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "_AF.xml"));
+      Assert.Equal("3", doc.SelectSingleNode("//dbAutoTruncate/@startHour").Value);
+      Assert.Equal("365", doc.SelectSingleNode("//dbAutoTruncate/table[@alias='ts']/@depthInDays").Value);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Xml;
 using System.Text;
 using System.IO;
@@ -20,9 +21,8 @@ namespace QUANOVAN.Eula.Util.Xml {
 
     // 查找指定节点对象
     public static XmlNode FindElement(XmlDocument pDoc, XmlNode pParentNode, string pElementName) {
-      // The "//" axis searches from the document root, not only below pParentNode, so a same-named
-      // element elsewhere in the document can be returned. pDoc is not used.
-      return pParentNode.SelectSingleNode(string.Format("//{0}", pElementName));
+      // Only the children of pParentNode are searched. pDoc is not used.
+      return pParentNode.SelectSingleNode(string.Format("./{0}", pElementName));
     }
 
     /**
@@ -49,9 +49,8 @@ namespace QUANOVAN.Eula.Util.Xml {
      * 加入节点对象
      */
     public static XmlNode CreateOrGetElement(XmlDocument pDoc, XmlNode pParentNode, string pElementName) {
-      // The search covers the whole document, so an existing element under another parent is
-      // returned rather than a new one being created under pParentNode.
-      XmlNode node = pParentNode.SelectSingleNode(string.Format("//{0}", pElementName));
+      // An existing child of pParentNode is returned; other parents' elements are not looked at.
+      XmlNode node = pParentNode.SelectSingleNode(string.Format("./{0}", pElementName));
       if (ReferenceEquals(node, null)) {
         // 创建node节点，单独说明:如果不在后面加上对节点的赋值则只要创建节点+pParentNode.AppendChild(node)即可
         node = pDoc.CreateElement(pElementName);
@@ -369,9 +368,8 @@ namespace QUANOVAN.Eula.Util.Xml {
       // quotes. For example, O'Neil becomes "O'Neil". A name containing both kinds of quote is not
       // handled by this.
       string vNameLiteral = (columnName != null && columnName.Contains("'")) ? "\"" + columnName + "\"" : "'" + columnName + "'";
-      // The search starts from the document root, so a field with this name under any parent is
-      // returned.
-      XmlNode fieldNode = fieldRoot.SelectSingleNode(string.Format("//field[@name = {0}]", vNameLiteral));
+      // Only the fields directly under fieldRoot are searched.
+      XmlNode fieldNode = fieldRoot.SelectSingleNode(string.Format("./field[@name = {0}]", vNameLiteral));
       if (ReferenceEquals(fieldNode, null)) {
         // 建立一个<field></field>的元素
         XmlElement ele = xmlDoc.CreateElement("field");
@@ -452,10 +450,15 @@ namespace QUANOVAN.Eula.Util.Xml {
 
       Type atype = typeof(TValue);
       if (atype.IsEnum) {
-        // Enum.Parse accepts names or numbers and throws for unknown text instead of returning
-        // false.
-        pNewValue = (TValue)Enum.Parse(atype, pValue);
-        return true;
+        // Enum.Parse accepts names or numbers; other text returns false.
+        try {
+          pNewValue = (TValue)Enum.Parse(atype, pValue);
+          return true;
+        }
+        catch (ArgumentException) {
+          pNewValue = default(TValue);
+          return false;
+        }
       }
 
       // 快速处理基础类型
@@ -467,12 +470,18 @@ namespace QUANOVAN.Eula.Util.Xml {
         case TypeCode.UInt16:
         case TypeCode.Int32: // = 9,
         case TypeCode.UInt32: // = 10,
-        case TypeCode.Int64: // = 11,
-        case TypeCode.UInt64: // = 12,
-        case TypeCode.Decimal:
-          // All integer types and decimal are parsed as an int with a fallback of 0 and then
+          // The integer types up to 32 bits are parsed as an int with a fallback of 0 and then
           // widened, so unparsable text yields 0 while still returning true.
           pNewValue = (TValue)Convert.ChangeType(DbValueConvert.ToInt(pValue, 0), atype);
+          return true;
+        case TypeCode.Int64: // = 11,
+        case TypeCode.UInt64: // = 12,
+          pNewValue = (TValue)Convert.ChangeType(DbValueConvert.ToNullableInt64(pValue) ?? 0, atype);
+          return true;
+        case TypeCode.Decimal:
+          decimal vDecimal;
+          decimal.TryParse(pValue, NumberStyles.Number, CultureInfo.InvariantCulture, out vDecimal);
+          pNewValue = (TValue)(object)vDecimal;
           return true;
       }
 
