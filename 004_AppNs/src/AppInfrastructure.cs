@@ -81,14 +81,17 @@ namespace AppNs
 						{
 							conn.EnsureConnected();
 							SqlConnection sc = conn.Connection;
-							// Schema filter: any catalog, owner dbo, table TagsTI, columns whose
-							// names start with "Flags".
-							string[] Restrictions = { null, "dbo", "TagsTI", "Flags%" };
+							// Schema filter: any catalog, owner dbo, table TagsTI. The server compares
+							// a column restriction as a whole name, so the columns whose names start
+							// with "Flags" are picked here.
+							string[] Restrictions = { null, "dbo", "TagsTI", null };
 							DataTable columns = sc.GetSchema("Columns", Restrictions);
 
 							foreach (DataRow column in columns.Rows)
 							{
 								string name = (string)column["COLUMN_NAME"];
+								if (!name.StartsWith("Flags", StringComparison.OrdinalIgnoreCase))
+									continue;
 								Console.WriteLine(name);
 							}
 							conn.CloseConnection();

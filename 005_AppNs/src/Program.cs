@@ -29,8 +29,10 @@ namespace AppNs
 
                 app.RunApp(pp);
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                CfShare.e_printf(ExceptionFns.ParseException(exc, true) + "\n");
+                Environment.ExitCode = 1;
             }
             finally
             {
@@ -58,7 +60,7 @@ namespace AppNs
                 if(pValue != null) { sb.Append(pValue); sb.Append("\n"); }
                 foreach(string s in extraLines)
                 {
-                    sb.AppendLine(s);
+                    sb.Append(s);
                     sb.Append("\n");
                 }
                 pValue = sb.ToString();

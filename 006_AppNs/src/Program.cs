@@ -1,5 +1,7 @@
 using System;
 using System.Reflection;
+using QUANOVAN.Eula.TmsClient.Wraps;
+using QUANOVAN.Eula.Util;
 
 namespace AppNs
 {
@@ -20,8 +22,10 @@ namespace AppNs
                     args.CopyTo( _newArgs, 1 );
                     ai.RunApp( _newArgs );
                 }
-                catch (Exception)
+                catch (Exception exc)
                 {
+                    CfShare.e_printf(ExceptionFns.ParseException(exc, true) + "\n");
+                    Environment.ExitCode = 1;
                 }
             }
             finally

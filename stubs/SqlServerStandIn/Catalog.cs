@@ -87,8 +87,8 @@ commit;";
   }
 
   // The queries SqlConnection.GetSchema sends for Columns, Tables and Databases (server version 9),
-  // answered from PostgreSQL's catalog: names in their original case, restrictions matched without
-  // regard to case, the column restriction as a LIKE pattern (as sp_columns_managed takes it).
+  // answered from PostgreSQL's catalog: names in their original case, restrictions compared as
+  // whole names without regard to case, as those queries compare them.
   public static PgStatement Recognize(string text, string catalog, string maintenance)
   {
     var st = new PgStatement { Kind = Kind.Query, Command = 0xC1 };
@@ -120,7 +120,7 @@ where " + UserTables + @"and a.attnum > 0 and not a.attisdropped
  and ($1::text is null or lower($1::text) = lower(" + cat + @"))
  and ($2::text is null or lower($2::text) = lower(n.nspname))
  and ($3::text is null or lower($3::text) = lower(" + TableName + @"))
- and ($4::text is null or " + NameOf + @" ilike $4::text)
+ and ($4::text is null or lower($4::text) = lower(" + NameOf + @"))
 order by 1, 2, lower(" + TableName + "), lower(" + NameOf + ")";
       return st;
     }

@@ -171,6 +171,7 @@ namespace TagsToSql.Tests {
         run.WaitFor("  trace \t=Max");
         Assert.Contains("  trace \t=OFF", run.Output);
         run.Send("123");
+        run.WaitUntil(() => run.Lines.Contains("Flags") && run.Lines.Contains("FlagsHi"));
         run.Send("trace on");
         run.Send("help");
         run.WaitUntil(() => run.Lines.Count(l => l == "  trace \t=ON") == 2);

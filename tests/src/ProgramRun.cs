@@ -65,6 +65,8 @@ namespace TagsToSql.Tests {
 
     public bool WaitForExit(int seconds) { return _process.WaitForExit(seconds * 1000); }
 
+    public int ExitCode { get { return _process.ExitCode; } }
+
     public void Dispose() {
       if (!_process.HasExited) { _process.Kill(); _process.WaitForExit(); }
       try { Directory.Delete(Dir, true); } catch (IOException) { }

@@ -21,12 +21,22 @@ namespace TagsToSql.Tests {
       }
     }
 
+    /// <summary>
+    /// The task ends with exit code 1 and the missing argument's error, not registered.
+    /// </summary>
+    static void FailsWithoutAPipeName(ProgramRun run) {
+      using (run) {
+        Assert.True(run.WaitForExit(20), run.Output);
+        run.WaitFor("IndexOutOfRangeException", 5);
+        Assert.Equal(1, run.ExitCode);
+        Assert.False(run.Output.Contains("registered") || run.Output.Contains("NullReferenceException"), run.Output);
+      }
+    }
+
     [Fact]
     public void WithoutAPipeNameNeitherTaskRegisters() {
-      using (var run = new ProgramRun("006_AppNs", "testTask.exe", null))
-        Assert.True(run.WaitForExit(20) && !run.Output.Contains("registered"), run.Output);
-      using (var run = new ProgramRun("005_AppNs", "tagsToSqlTask.exe", Env.NewDbName("none")))
-        Assert.True(run.WaitForExit(20) && !run.Output.Contains("registered"), run.Output);
+      FailsWithoutAPipeName(new ProgramRun("006_AppNs", "testTask.exe", null));
+      FailsWithoutAPipeName(new ProgramRun("005_AppNs", "tagsToSqlTask.exe", Env.NewDbName("none")));
     }
 
     [Fact]
