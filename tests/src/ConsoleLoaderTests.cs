@@ -45,7 +45,7 @@ namespace TagsToSql.Tests {
     [Fact]
     public void StartLoadsFilesAggregatesAndLogs() {
       string db = NewDb();
-      using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db)) {
+      using (var run = new ProgramRun("tagsToSql", "tagsToSql.exe", db)) {
         // Point 13 has a reliable second whose average is 0.
         string file = TwoMonths().Analog(Dtmx.Tma(1, 2, 13), T0.AddHours(1), 0, -2f).Analog(Dtmx.Tma(1, 2, 13), T0.AddHours(1), 0, 2f).Save(run.InFiles, 1);
         run.WaitUntil(() => Env.Scalar(db, "SELECT LoadedBorder2 FROM AggrDef WHERE Id=5") is DateTime);
@@ -100,21 +100,21 @@ namespace TagsToSql.Tests {
     [Fact]
     public void ResumeFinishesALoadLeftAtBeginOrSqlLoaded() {
       string db = NewDb();
-      using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db)) {
+      using (var run = new ProgramRun("tagsToSql", "tagsToSql.exe", db)) {
         new Dtmx().Analog(Dtmx.Tma(1, 1, 1), T0, 0, 1f).Analog(Dtmx.Tma(1, 1, 2), T0, 0, 2f).Save(run.InFiles, 1);
         run.WaitUntil(() => Env.Count(db, "dbo.TagsTI") == 2);
         Exit(run);
       }
       // Left at Begin: the file's rows are deleted.
       Env.Scalar(db, "UPDATE Settings SET LoadingFileID=1, LoadingFileStage=1, LoadingFileDtMin='2026-01-01T00:00:00'");
-      using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db)) {
+      using (var run = new ProgramRun("tagsToSql", "tagsToSql.exe", db)) {
         run.WaitUntil(() => Env.Count(db, "dbo.TagsTI") == 0 && Env.Scalar(db, "SELECT LoadingFileStage FROM Settings") == DBNull.Value);
         run.WaitFor("[TagsTI] deleted 2 rows");
         Exit(run);
       }
       // Left at SqlLoaded: the file is deleted, not loaded again.
       Env.Scalar(db, "UPDATE Settings SET LoadingFileID=2, LoadingFileStage=2");
-      using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db, prepare: dir => new Dtmx().Analog(Dtmx.Tma(1, 1, 1), T0, 0, 1f).Save(Path.Combine(dir, "InFiles"), 2))) {
+      using (var run = new ProgramRun("tagsToSql", "tagsToSql.exe", db, prepare: dir => new Dtmx().Analog(Dtmx.Tma(1, 1, 1), T0, 0, 1f).Save(Path.Combine(dir, "InFiles"), 2))) {
         run.WaitUntil(() => !File.Exists(Path.Combine(run.InFiles, "00000002.dtmx")) && Env.Scalar(db, "SELECT LoadingFileStage FROM Settings") == DBNull.Value);
         Assert.Equal(0, Env.Count(db, "dbo.TagsTI"));
         Exit(run);
@@ -125,7 +125,7 @@ namespace TagsToSql.Tests {
     public void TruncateDeletesRowsOlderThanTheirDepth() {
       string db = NewDb(30);
       DateTime now = DateTime.Now;
-      using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db, doc => SetTruncate(doc, false))) {
+      using (var run = new ProgramRun("tagsToSql", "tagsToSql.exe", db, doc => SetTruncate(doc, false))) {
         TwoMonths().Save(run.InFiles, 1);
         new Dtmx().Status(Dtmx.Tma(1, 1, 1), now, 0, 1, 0).Analog(Dtmx.Tma(1, 1, 1), now, 0, 1f).Save(run.InFiles, 2);
         run.WaitUntil(() => Env.Count(db, "dbo.TagsTI") == 243 && Env.Scalar(db, "SELECT LoadedBorder2 FROM AggrDef WHERE Id=5") is DateTime);
@@ -133,7 +133,7 @@ namespace TagsToSql.Tests {
         Exit(run);
       }
       Assert.Equal(4, Env.Count(db, "dbo.TagsAggr4 WHERE Border1 < '2026-01-06T00:00:00'"));
-      using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db, doc => SetTruncate(doc, true))) {
+      using (var run = new ProgramRun("tagsToSql", "tagsToSql.exe", db, doc => SetTruncate(doc, true))) {
         run.WaitFor("dbo.TagsTS truncated 1 rows");
         Assert.Contains("dbo.TagsAggr4 truncated", run.Output);
         Assert.Contains("dbo.TagsTI truncated 242 rows", run.Output);
@@ -147,7 +147,7 @@ namespace TagsToSql.Tests {
     [Fact]
     public void DummyFilesYieldGeneratedAnalogRecords() {
       string db = NewDb();
-      using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db, doc => ((System.Xml.XmlElement)doc.SelectSingleNode("//tagsToSql")).SetAttribute("isDummyFiles", "1"),
+      using (var run = new ProgramRun("tagsToSql", "tagsToSql.exe", db, doc => ((System.Xml.XmlElement)doc.SelectSingleNode("//tagsToSql")).SetAttribute("isDummyFiles", "1"),
                                       prepare: dir => new Dtmx().Save(Path.Combine(dir, "InFiles"), 1))) {
         run.WaitUntil(() => Env.Count(db, "dbo.TagsTI") == 1000 && !File.Exists(Path.Combine(run.InFiles, "00000001.dtmx")));
         Assert.Equal(0, Env.Count(db, "dbo.TagsTS"));
@@ -159,7 +159,7 @@ namespace TagsToSql.Tests {
     [Fact]
     public void CommandsShowAndChangeTheTrace() {
       string db = NewDb();
-      using (var run = new ProgramRun("004_AppNs", "tagsToSql.exe", db)) {
+      using (var run = new ProgramRun("tagsToSql", "tagsToSql.exe", db)) {
         run.WaitFor("Для получения справки нажмите <Enter>");
         run.Send("");
         run.WaitFor("trace off \t\t Disable output to console");

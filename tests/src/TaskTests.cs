@@ -8,7 +8,7 @@ namespace TagsToSql.Tests {
   public class TaskTests {
     [Fact]
     public void TestTaskRegistersPrintsAndStops() {
-      using (var run = new ProgramRun("006_AppNs", "testTask.exe", null, args: "PIPE1")) {
+      using (var run = new ProgramRun("testTask", "testTask.exe", null, args: "PIPE1")) {
         run.WaitFor("registered on pipe PIPE1");
         run.WaitFor("Задача запущена");
         run.WaitFor("TEST e_printf XXX", 20);
@@ -35,14 +35,14 @@ namespace TagsToSql.Tests {
 
     [Fact]
     public void WithoutAPipeNameNeitherTaskRegisters() {
-      FailsWithoutAPipeName(new ProgramRun("006_AppNs", "testTask.exe", null));
-      FailsWithoutAPipeName(new ProgramRun("005_AppNs", "tagsToSqlTask.exe", Env.NewDbName("none")));
+      FailsWithoutAPipeName(new ProgramRun("testTask", "testTask.exe", null));
+      FailsWithoutAPipeName(new ProgramRun("tagsToSqlTask", "tagsToSqlTask.exe", Env.NewDbName("none")));
     }
 
     [Fact]
     public void LoaderTaskLoadsFilesAndStopsItsWorkers() {
       string db = ConsoleLoaderTests.NewDb();
-      using (var run = new ProgramRun("005_AppNs", "tagsToSqlTask.exe", db, args: "PIPE2")) {
+      using (var run = new ProgramRun("tagsToSqlTask", "tagsToSqlTask.exe", db, args: "PIPE2")) {
         run.WaitFor("registered on pipe PIPE2");
         string file = ConsoleLoaderTests.TwoMonths().Save(run.InFiles, 1);
         run.WaitUntil(() => Env.Scalar(db, "SELECT LoadedBorder2 FROM AggrDef WHERE Id=5") is System.DateTime);
