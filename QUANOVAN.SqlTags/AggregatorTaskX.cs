@@ -44,7 +44,6 @@ namespace QUANOVAN.SqlTags {
 
       var r = new List<AggrSettings>();
       var cmd = new SqlCommand("SELECT Id, SpanUnit, SpanValue, DepthInDays, LoadedBorder1, LoadedBorder2 FROM [AggrDef]", connection);
-      var domainList = new List<AggregatorDomain>();
 
       using (var reader = cmd.ExecuteReader()) {
         var list = new List<long>();
@@ -185,7 +184,7 @@ namespace QUANOVAN.SqlTags {
     /// </summary>
     protected virtual void SqlAddRows(DateTime jobBorder1, DateTime jobBorder2) {
 
-      var sourceTableOriginalDataSource = _domain.AggregationSource.Id;
+      var sourceId = _domain.AggregationSource.Id;
 
       SqlCommand cmd = null;
 
@@ -193,20 +192,20 @@ namespace QUANOVAN.SqlTags {
         case TimeUnit.Sec:
           // A one-second span needs only the millisecond strip, not the modulo step.
           cmd = _domain.SpanValue == 1 ?
-            CreateAggrCommand_OneSec(sourceTableOriginalDataSource, jobBorder1, jobBorder2, _sqlTargetTable, _connection.Connection) :
-            CreateAggrCommand_NumSec(sourceTableOriginalDataSource, jobBorder1, jobBorder2, _domain.SpanValue, _sqlTargetTable, _connection.Connection);
+            CreateAggrCommand_OneSec(sourceId, jobBorder1, jobBorder2, _sqlTargetTable, _connection.Connection) :
+            CreateAggrCommand_NumSec(sourceId, jobBorder1, jobBorder2, _domain.SpanValue, _sqlTargetTable, _connection.Connection);
           break;
         case TimeUnit.Min:
-          cmd = CreateAggrCommand_NumMin(sourceTableOriginalDataSource, jobBorder1, jobBorder2, _domain.SpanValue, _sqlTargetTable, _connection.Connection);
+          cmd = CreateAggrCommand_NumMin(sourceId, jobBorder1, jobBorder2, _domain.SpanValue, _sqlTargetTable, _connection.Connection);
           break;
         case TimeUnit.Hour:
-          cmd = CreateAggrCommand_OneHour(sourceTableOriginalDataSource, jobBorder1, jobBorder2, _sqlTargetTable, _connection.Connection);
+          cmd = CreateAggrCommand_OneHour(sourceId, jobBorder1, jobBorder2, _sqlTargetTable, _connection.Connection);
           break;
         case TimeUnit.Day:
-          cmd = CreateAggrCommand_OneDay(sourceTableOriginalDataSource, jobBorder1, jobBorder2, _sqlTargetTable, _connection.Connection);
+          cmd = CreateAggrCommand_OneDay(sourceId, jobBorder1, jobBorder2, _sqlTargetTable, _connection.Connection);
           break;
         case TimeUnit.Month:
-          cmd = CreateAggrCommand_OneMonth(sourceTableOriginalDataSource, jobBorder1, jobBorder2, _sqlTargetTable, _connection.Connection);
+          cmd = CreateAggrCommand_OneMonth(sourceId, jobBorder1, jobBorder2, _sqlTargetTable, _connection.Connection);
           break;
       }
       // Reached for any unit not in the switch, such as Unknown.
@@ -336,34 +335,34 @@ namespace QUANOVAN.SqlTags {
     }
 
     #region These SQL-commands will be used if the user'll work with the storage prescribed lists objects
-    protected SqlCommand CreateAggrCommand_OneSec(int souId, DateTime border1, DateTime border2,
+    protected SqlCommand CreateAggrCommand_OneSec(int sourceId, DateTime border1, DateTime border2,
       string destTable, SqlConnection connection) {
-      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_OneSec(), souId, destTable, connection);
+      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_OneSec(), sourceId, destTable, connection);
     }
 
-    protected SqlCommand CreateAggrCommand_NumSec(int souId, DateTime border1, DateTime border2,
+    protected SqlCommand CreateAggrCommand_NumSec(int sourceId, DateTime border1, DateTime border2,
       int groupInSeconds, string destTable, SqlConnection connection) {
-      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_NumSec(groupInSeconds), souId, destTable, connection);
+      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_NumSec(groupInSeconds), sourceId, destTable, connection);
     }
 
-    protected SqlCommand CreateAggrCommand_NumMin(int souId, DateTime border1, DateTime border2, int groupInMinutes,
+    protected SqlCommand CreateAggrCommand_NumMin(int sourceId, DateTime border1, DateTime border2, int groupInMinutes,
       string destTable, SqlConnection connection) {
-      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_NumMin(groupInMinutes), souId, destTable, connection);
+      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_NumMin(groupInMinutes), sourceId, destTable, connection);
     }
 
-    protected SqlCommand CreateAggrCommand_OneHour(int souId, DateTime border1, DateTime border2,
+    protected SqlCommand CreateAggrCommand_OneHour(int sourceId, DateTime border1, DateTime border2,
       string destTable, SqlConnection connection) {
-      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_OneHour(), souId, destTable, connection);
+      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_OneHour(), sourceId, destTable, connection);
     }
 
-    protected SqlCommand CreateAggrCommand_OneDay(int souId, DateTime border1, DateTime border2,
+    protected SqlCommand CreateAggrCommand_OneDay(int sourceId, DateTime border1, DateTime border2,
       string destTable, SqlConnection connection) {
-      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_OneDay(), souId, destTable, connection);
+      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_OneDay(), sourceId, destTable, connection);
     }
 
-    protected SqlCommand CreateAggrCommand_OneMonth(int souId, DateTime border1, DateTime border2,
+    protected SqlCommand CreateAggrCommand_OneMonth(int sourceId, DateTime border1, DateTime border2,
       string destTable, SqlConnection connection) {
-      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_OneMonth(), souId, destTable, connection);
+      return CreateAggrCommandNew(border1, border2, GetSqlDateFormat_OneMonth(), sourceId, destTable, connection);
     }
 
     #endregion
@@ -374,10 +373,10 @@ namespace QUANOVAN.SqlTags {
     }
 
     private void CreateXxx(DateTime border1, DateTime border2, string borderFormat,
-      int souId, string destTable, SqlConnection connection) {
+      int sourceId, string destTable, SqlConnection connection) {
 
-      var fromTi = souId <= 0;
-      var sourceTable = fromTi ? "dbo.TagsTI" : AggregatorDomain.GetFullSqlTableName(souId);
+      var fromTi = sourceId <= 0;
+      var sourceTable = fromTi ? "dbo.TagsTI" : AggregatorDomain.GetFullSqlTableName(sourceId);
       var columnBorder1 = fromTi ? "Dt" : "Border1";
 
       var borderExpr = string.Format(borderFormat, columnBorder1);
@@ -417,12 +416,12 @@ namespace QUANOVAN.SqlTags {
     /// only. A group whose values are all unreliable still gets a row, with 0 in the value columns.
     /// </summary>
     private SqlCommand CreateAggrCommandNew(DateTime border1, DateTime border2, string borderFormat,
-      int souId, string destTable, SqlConnection connection) {
+      int sourceId, string destTable, SqlConnection connection) {
 
-      // The same souId test as SqlAddRows: <= 0 reads Dt from dbo.TagsTI, otherwise Border1 from
+      // The same sourceId test as SqlAddRows: <= 0 reads Dt from dbo.TagsTI, otherwise Border1 from
       // the finer aggregation table.
-      var fromTi = souId <= 0;
-      var sourceTable = fromTi ? "dbo.TagsTI" : AggregatorDomain.GetFullSqlTableName(souId);
+      var fromTi = sourceId <= 0;
+      var sourceTable = fromTi ? "dbo.TagsTI" : AggregatorDomain.GetFullSqlTableName(sourceId);
       var columnBorder1 = fromTi ? "Dt" : "Border1";
 
       var borderExpr = string.Format(borderFormat, columnBorder1);
@@ -482,10 +481,10 @@ namespace QUANOVAN.SqlTags {
     }
 
     private SqlCommand CreateAggrCommandOld(DateTime border1, DateTime border2, string groupDef,
-      int souId, string destTable, SqlConnection connection) {
+      int sourceId, string destTable, SqlConnection connection) {
 
-      var fromTi = souId <= 0;
-      var sourceTable = fromTi ? "dbo.TagsTI" : AggregatorDomain.GetFullSqlTableName(souId);
+      var fromTi = sourceId <= 0;
+      var sourceTable = fromTi ? "dbo.TagsTI" : AggregatorDomain.GetFullSqlTableName(sourceId);
       var columnBorder1 = fromTi ? "Dt" : "Border1";
 
       var sql = new StringBuilder();

@@ -73,7 +73,7 @@ namespace QUANOVAN.SqlTags
             // of the configured path.
             if (AppSettings.IsDummyFiles)
             {
-                cmd = new SqlCommand(String.Format("SELECT Max(Dt) FROM dbo.TagsTI"), SqlConnection.Connection);
+                cmd = new SqlCommand("SELECT Max(Dt) FROM dbo.TagsTI", SqlConnection.Connection);
                 cmd.CommandType = System.Data.CommandType.Text;
                 DateTime minDate = DateTime.Now;
                 Object resultObj = cmd.ExecuteScalar();
@@ -179,10 +179,10 @@ namespace QUANOVAN.SqlTags
         /// Domains are built in span order and each Assign sees the domains accepted so far; a
         /// rejected one is dropped and not offered to later ones.
         /// </summary>
-        static List<AggregatorDomain> CreateAggregatorDomains(List<AggrSettings> list0)
+        static List<AggregatorDomain> CreateAggregatorDomains(List<AggrSettings> settingsList)
         {
-            var list1 = new List<AggregatorDomain>();
-            foreach (var item in list0)
+            var domains = new List<AggregatorDomain>();
+            foreach (var item in settingsList)
             {
                 AggregatorDomain domain = null;
                 switch (item.SpanUnit)
@@ -198,12 +198,12 @@ namespace QUANOVAN.SqlTags
                         }
                         break;
                 }
-                if (!domain.Assign(item, list1))
+                if (!domain.Assign(item, domains))
                     continue;
 
-                list1.Add(domain);
+                domains.Add(domain);
             }
-            return list1;
+            return domains;
         }
 
         /// <summary>

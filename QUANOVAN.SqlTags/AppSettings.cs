@@ -564,14 +564,14 @@ namespace QUANOVAN.SqlTags
 
         private void UpdateDocWithSpecific(XmlDocument doc)
         {
-            var node0 = doc.SelectSingleNode("/root/sections/"+MainSectionName);
+            var sectionNode = doc.SelectSingleNode("/root/sections/"+MainSectionName);
             // Without the section nothing specific is saved; dbAutoTruncate is also only saved if
             // the element already exists.
-            if (null == node0)
+            if (null == sectionNode)
                 return;
 
-            XmlFns.WriteAttribute(doc, node0, "bulkRowCount", this.BulkRowCount);
-            var node = node0.SelectSingleNode("dbAutoTruncate");
+            XmlFns.WriteAttribute(doc, sectionNode, "bulkRowCount", this.BulkRowCount);
+            var node = sectionNode.SelectSingleNode("dbAutoTruncate");
             if (null == node)
                 return;
             // RemoveAll drops both attributes and child tables, so the element is rebuilt from the

@@ -46,7 +46,7 @@ namespace QUANOVAN.SqlTags
       _failedCount = 0;
       _thread = new Thread(StartHandler)
       {
-        Name = "ExtraDataProcess" + (++ExtraDataProcess._runtimeNum).ToString(),
+        Name = "ExtraDataProcess" + (++_runtimeNum),
         Priority = ThreadPriority.AboveNormal
       };
       // Set before the worker runs, so a worker that ends at once leaves it false.
@@ -139,11 +139,11 @@ namespace QUANOVAN.SqlTags
       DateTime calcDate = DateTime.Now;
       // The run hour is today at TruncateStartHour; if that passed more than 60 minutes ago, move
       // to tomorrow. Example: hour 3, now 3:40 runs at once; now 5:00 waits until 3:00 next day.
-      var endTime = new DateTime(calcDate.Year, calcDate.Month, calcDate.Day, (int)_settings.TruncateStartHour, 0, 0);
+      var endTime = new DateTime(calcDate.Year, calcDate.Month, calcDate.Day, _settings.TruncateStartHour, 0, 0);
       if (calcDate > endTime && calcDate.Subtract(endTime).TotalMinutes > 60)
         endTime = endTime.AddDays(1);
 
-      TimeSpan stime;
+      TimeSpan sleepTime;
       while (true)
       {
         try
@@ -155,9 +155,9 @@ namespace QUANOVAN.SqlTags
           if (_inStopping)
             break;
 
-          stime = endTime.Subtract(DateTime.Now);
-          if (stime.Ticks > 0)
-            Thread.Sleep(stime);
+          sleepTime = endTime.Subtract(DateTime.Now);
+          if (sleepTime.Ticks > 0)
+            Thread.Sleep(sleepTime);
 
           DoMainCycle();
           if (_inStopping)
@@ -192,7 +192,7 @@ namespace QUANOVAN.SqlTags
             else if (_failedCount <= 30)
             { Thread.Sleep(new TimeSpan(0, 0, 0, 1)); continue; }
 
-            _infr.LogService.Write(MessageType.Information, OutputType.ConsoleOnly, $"Sleep {10} seconds (ERROR)");
+            _infr.LogService.Write(MessageType.Information, OutputType.ConsoleOnly, "Sleep 10 seconds (ERROR)");
             Thread.Sleep(new TimeSpan(0, 0, 0, 10)); continue;
           }
           catch (Exception)
@@ -205,8 +205,8 @@ namespace QUANOVAN.SqlTags
 
     private void DoMainCycle()
     {
-      foreach (AggregatorDomain ad in _infr.AggregatorDomains)
-        ad.TruncateOldData(_connection.Connection);
+      foreach (AggregatorDomain domain in _infr.AggregatorDomains)
+        domain.TruncateOldData(_connection.Connection);
 
       _infr.LoaderDomain.TruncateOldData(_connection.Connection);
     }

@@ -30,11 +30,11 @@ namespace QUANOVAN.SqlTags
         byte[] _headerArr = null;
         byte[] _recArr = null;
 
-        readonly StructSerializationHelper<DTMX_STATUS> _helper1 =
+        readonly StructSerializationHelper<DTMX_STATUS> _statusHelper =
             new StructSerializationHelper<DTMX_STATUS>();
-        readonly StructSerializationHelper<DTMX_ANALOG> _helper2 =
+        readonly StructSerializationHelper<DTMX_ANALOG> _analogHelper =
              new StructSerializationHelper<DTMX_ANALOG>();
-        readonly StructSerializationHelper<DTMX_ACCUM> _helper3 =
+        readonly StructSerializationHelper<DTMX_ACCUM> _accumHelper =
             new StructSerializationHelper<DTMX_ACCUM>();
 
         readonly AppInfrastructureBase _infr;
@@ -309,8 +309,8 @@ namespace QUANOVAN.SqlTags
 
                 byte chks = _headerArr[0];
                 byte recSize = _headerArr[1];
-                int recType = (int)_headerArr[2];
-                byte bal = _headerArr[3];
+                InFileRecordType recType = (InFileRecordType)_headerArr[2];
+                byte spare = _headerArr[3];
 
                 if (recSize <= 0)
                     return false;
@@ -325,14 +325,14 @@ namespace QUANOVAN.SqlTags
 
                 // Checksum is the byte sum, wrapping mod 256, of size, type, spare byte and
                 // payload, e.g. size 3, type 2, spare 0, payload 1,2,3 gives 11.
-                byte get_chks = 0;
-                get_chks += recSize;
-                get_chks += (byte)recType;
-                get_chks += bal;
+                byte sum = 0;
+                sum += recSize;
+                sum += (byte)recType;
+                sum += spare;
                 for (int i = 0; i < recSize; i++)
-                    get_chks += _recArr[i];
+                    sum += _recArr[i];
 
-                if (get_chks != chks)
+                if (sum != chks)
                 {
                     _logService.Write(MessageType.Error, OutputType.ConsoleOnly, "Запись забракована (chks). ");
                     continue;
@@ -340,42 +340,42 @@ namespace QUANOVAN.SqlTags
 
                 switch (recType)
                 {
-                    case 1:
+                    case InFileRecordType.Status:
                         {
-                            DTMX_STATUS s0;
-                            if (!_helper1.Deserialize(_recArr, recSize,
-                                out s0, _buffer))
+                            DTMX_STATUS status;
+                            if (!_statusHelper.Deserialize(_recArr, recSize,
+                                out status, _buffer))
                             {
                                 // break leaves the switch only, so the while loop moves on to the
                                 // next record.
                                 break;
                             }
 
-                            FillRecord(record, s0);
+                            FillRecord(record, status);
                             return true;
                         }
-                    case 2:
+                    case InFileRecordType.Analog:
                         {
-                            DTMX_ANALOG s1;
-                            if (!_helper2.Deserialize(_recArr, recSize,
-                                out s1, _buffer))
+                            DTMX_ANALOG analog;
+                            if (!_analogHelper.Deserialize(_recArr, recSize,
+                                out analog, _buffer))
                             {
                                 break;
                             }
 
-                            FillRecord(record, s1);
+                            FillRecord(record, analog);
                             return true;
                         }
-                    case 3:
+                    case InFileRecordType.Accum:
                         {
-                            DTMX_ACCUM s2;
-                            if (!_helper3.Deserialize(_recArr, recSize,
-                                out s2, _buffer))
+                            DTMX_ACCUM accum;
+                            if (!_accumHelper.Deserialize(_recArr, recSize,
+                                out accum, _buffer))
                             {
                                 break;
                             }
 
-                            FillRecord(record, s2);
+                            FillRecord(record, accum);
                             return true;
                         }
                     default:

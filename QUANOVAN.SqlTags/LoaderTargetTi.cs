@@ -27,7 +27,7 @@ namespace QUANOVAN.SqlTags
             base.FillRow(row, fileId, record);
             // Magnitudes below this threshold, including denormals, are stored as exact zero; sign
             // is dropped.
-            if (Math.Abs(record.TiValue) < 7.350273e-38f)
+            if (Math.Abs(record.TiValue) < Utils.MySqlSingleEpsilon)
             {
                 // NOTE: conditional used to avoid protential problems with numbers represent as denormalized
                 // however this not require, because target types float(24) and float(53) do not support denormalized numbers

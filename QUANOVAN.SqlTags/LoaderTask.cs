@@ -97,8 +97,7 @@ namespace QUANOVAN.SqlTags
             if (!_inFilesService.TrySelectNextFile())  //Не переводит файл из очереди в закрепленный состояние
                 return false;
 
-            var fileId1 = _inFilesService.FileId;
-            _shortFileId = GetShortFileId(fileId1);
+            _shortFileId = GetShortFileId(_inFilesService.FileId);
 
             _infr.LoaderTargetTi.BeginCopy();
             _infr.LoaderTargetTs.BeginCopy();
@@ -288,9 +287,7 @@ namespace QUANOVAN.SqlTags
             if (_loaderDomain.LoadedBorder2 != null && _loaderDomain.LoadedBorder2 > border2)
                 border2 = (DateTime)_loaderDomain.LoadedBorder2;
 
-            // Stage is written as the literal 2 and is taken here to match SqlLoaded, which is the
-            // value set in memory below.
-            String updCommand = "UPDATE dbo.Settings SET LoadingFileID=" + _inFilesService.FileId + ", LoadingFileStage=" + 2 + ", LoadingFileDtMin=@dtmin, LoadingFileDtMax=@dtmax, LoadedBorder1=@border1, LoadedBorder2=@border2";
+            String updCommand = "UPDATE dbo.Settings SET LoadingFileID=" + _inFilesService.FileId + ", LoadingFileStage=" + (Int16)LoadingFileStage.SqlLoaded + ", LoadingFileDtMin=@dtmin, LoadingFileDtMax=@dtmax, LoadedBorder1=@border1, LoadedBorder2=@border2";
             SqlCommand cmd = new SqlCommand(updCommand, _connection.Connection);
 
             SqlParameter p1;

@@ -390,7 +390,6 @@ namespace QUANOVAN.Eula.Util.Xml {
     /// <param name="xml">The XML to indent.</param>
     /// <returns>The indented XML.</returns>
     public static string IndentXMLString_SAMPLE(string xml) {
-      string outXml = string.Empty;
       MemoryStream ms = new MemoryStream();
       // Create a XMLTextWriter that will send its output to a memory stream (file)
       XmlTextWriter xtw = new XmlTextWriter(ms, Encoding.Unicode);
@@ -412,7 +411,6 @@ namespace QUANOVAN.Eula.Util.Xml {
       return sr.ReadToEnd();
     }
     public static string IndentXMLString(XmlDocument pDoc) {
-      string outXml = string.Empty;
       MemoryStream ms = new MemoryStream();
       // The UTF-16 preamble is written first, which lets StreamReader detect the encoding when it
       // reads the text back.
