@@ -124,7 +124,6 @@ namespace AppNs
                 DataTable schema = connection.GetSchema("Tables", new string[] { dbName });
                 foreach (DataRow row in schema.Rows)
                 {
-                    string schemaName = ((string) row["TABLE_SCHEMA"]).ToLower();
                     string tableName = ((string) row["TABLE_NAME"]).ToLower();
                     tables.Add(tableName);
                 }
@@ -189,10 +188,10 @@ namespace AppNs
                 if (modified)
                 {
                     SqlCommand cmd = new SqlCommand("ALTER TABLE dbo.TagsTI DROP COLUMN trid", connection);
-                    try { cmd.ExecuteNonQuery(); } finally { if (cmd != null) ((IDisposable)cmd).Dispose(); }
+                    try { cmd.ExecuteNonQuery(); } finally { cmd.Dispose(); }
 
                     cmd = new SqlCommand("ALTER TABLE dbo.TagsTS DROP COLUMN trid", connection);
-                    try { cmd.ExecuteNonQuery(); } finally { if (cmd != null) ((IDisposable)cmd).Dispose(); }
+                    try { cmd.ExecuteNonQuery(); } finally { cmd.Dispose(); }
                 }
             }
             finally
@@ -233,10 +232,10 @@ namespace AppNs
                 if (!modified)
                 {
                     SqlCommand cmd = new SqlCommand("ALTER TABLE dbo.TagsTI ADD fileId int NULL", connection);
-                    try { cmd.ExecuteNonQuery(); } finally { if (cmd != null) ((IDisposable)cmd).Dispose(); }
+                    try { cmd.ExecuteNonQuery(); } finally { cmd.Dispose(); }
 
                     cmd = new SqlCommand("ALTER TABLE dbo.TagsTS ADD fileId int NULL", connection);
-                    try { cmd.ExecuteNonQuery(); } finally { if (cmd != null) ((IDisposable)cmd).Dispose(); }
+                    try { cmd.ExecuteNonQuery(); } finally { cmd.Dispose(); }
                 }
             }
             finally
@@ -276,12 +275,12 @@ namespace AppNs
                 if (!modified)
                 {
                     SqlCommand cmd = new SqlCommand("ALTER TABLE dbo.AggrDef ADD DepthInDays smallint NULL", connection);
-                    try { cmd.ExecuteNonQuery(); } finally { if (cmd != null) ((IDisposable)cmd).Dispose(); }
+                    try { cmd.ExecuteNonQuery(); } finally { cmd.Dispose(); }
 
                     // Months are converted at 30 days each, so 3 months becomes 90 days. Rows with
                     // a null DepthInMonths get a null DepthInDays.
                     cmd = new SqlCommand("UPDATE dbo.AggrDef SET DepthInDays = 30 * DepthInMonths", connection);
-                    try { cmd.ExecuteNonQuery(); } finally { if (cmd != null) ((IDisposable)cmd).Dispose(); }
+                    try { cmd.ExecuteNonQuery(); } finally { cmd.Dispose(); }
                 }
             }
             finally
@@ -593,23 +592,23 @@ namespace AppNs
                     // Counts tags only. Channels and RTUs are not included.
                     int count = 0;
 
-                    foreach (KeyValuePair<int, Dictionary<int, Dictionary<HiLevel.TagType, List<int>>>> tree1 in tree)
+                    foreach (KeyValuePair<int, Dictionary<int, Dictionary<HiLevel.TagType, List<int>>>> chNode in tree)
                     {
-                        string chName = tagState.GetChName(tms.Cid, tree1.Key); 
-                        chCatalog.Rows.Add((short) tree1.Key, chName);
+                        string chName = tagState.GetChName(tms.Cid, chNode.Key); 
+                        chCatalog.Rows.Add((short) chNode.Key, chName);
 
-                        foreach (KeyValuePair<int, Dictionary<HiLevel.TagType, List<int>>> tree2 in tree1.Value)
+                        foreach (KeyValuePair<int, Dictionary<HiLevel.TagType, List<int>>> rtuNode in chNode.Value)
                         {
-                            string rtuName = rtuState.GetRtuName(tree1.Key, tree2.Key);
-                            rtuCatalog.Rows.Add((short) tree1.Key, (short) tree2.Key, rtuName);
+                            string rtuName = rtuState.GetRtuName(chNode.Key, rtuNode.Key);
+                            rtuCatalog.Rows.Add((short) chNode.Key, (short) rtuNode.Key, rtuName);
 
-                            foreach (KeyValuePair<HiLevel.TagType, List<int>> tree3 in tree2.Value)
+                            foreach (KeyValuePair<HiLevel.TagType, List<int>> typeNode in rtuNode.Value)
                             {
-                                foreach (int p in tree3.Value)
+                                foreach (int p in typeNode.Value)
                                 {
-                                    string tagName = tagState.GetTagName(tms.Cid, tree3.Key, tree1.Key, tree2.Key, p);
+                                    string tagName = tagState.GetTagName(tms.Cid, typeNode.Key, chNode.Key, rtuNode.Key, p);
 
-                                    catalog.Rows.Add((byte) tree3.Key, (short) tree1.Key, (short) tree2.Key, (short) p, tagName);
+                                    catalog.Rows.Add((byte) typeNode.Key, (short) chNode.Key, (short) rtuNode.Key, (short) p, tagName);
                                     count++;
                                 }
                             }
@@ -834,13 +833,12 @@ namespace AppNs
                 
                 // Types other than 1 to 3 leave the switch, and the loop reads the next header, so
                 // such records are skipped without logging.
-                switch (type)
+                switch ((InFileRecordType)type)
                 {
-                    case 0x01:
+                    case InFileRecordType.Status:
                         DTMX_STATUS status;
                         // The caller must have allocated _buffer before this call.
-                        bool ok1 = _helper1.Deserialize(_recArr, len, out status, _buffer);
-                        if (!ok1)
+                        if (!_statusHelper.Deserialize(_recArr, len, out status, _buffer))
                         {
                             /*Record deserialization error. Skip.*/
                             continue;
@@ -849,10 +847,9 @@ namespace AppNs
                         InFilesService.FillRecord(record, status);
                         return true;
 
-                    case 0x02:
+                    case InFileRecordType.Analog:
                         DTMX_ANALOG analog;
-                        bool ok2 = _helper2.Deserialize(_recArr, len, out analog, _buffer);
-                        if (!ok2)
+                        if (!_analogHelper.Deserialize(_recArr, len, out analog, _buffer))
                         {
                             /*Record deserialization error. Skip.*/
                             continue;
@@ -861,10 +858,9 @@ namespace AppNs
                         InFilesService.FillRecord(record, analog);
                         return true;
 
-                    case 0x03:
+                    case InFileRecordType.Accum:
                         DTMX_ACCUM accum;
-                        bool ok3 = _helper3.Deserialize(_recArr, len, out accum, _buffer);
-                        if (!ok3)
+                        if (!_accumHelper.Deserialize(_recArr, len, out accum, _buffer))
                         {
                             /*Record deserialization error. Skip.*/
                             continue;
@@ -879,9 +875,9 @@ namespace AppNs
         /// <summary>
         /// One helper per record type: 1 status, 2 analog, 3 accumulator.
         /// </summary>
-        private readonly StructSerializationHelper<DTMX_STATUS> _helper1 = new StructSerializationHelper<DTMX_STATUS>();
-        private readonly StructSerializationHelper<DTMX_ANALOG> _helper2 = new StructSerializationHelper<DTMX_ANALOG>();
-        private readonly StructSerializationHelper<DTMX_ACCUM> _helper3 = new StructSerializationHelper<DTMX_ACCUM>();
+        private readonly StructSerializationHelper<DTMX_STATUS> _statusHelper = new StructSerializationHelper<DTMX_STATUS>();
+        private readonly StructSerializationHelper<DTMX_ANALOG> _analogHelper = new StructSerializationHelper<DTMX_ANALOG>();
+        private readonly StructSerializationHelper<DTMX_ACCUM> _accumHelper = new StructSerializationHelper<DTMX_ACCUM>();
         private readonly InFileRecord _inFileRecord = new InFileRecord();
         private readonly byte[] _headerArr = new byte[4];     /*chks, len, type, res*/
         /// <summary>
@@ -929,12 +925,6 @@ namespace AppNs
                     DataRow row = table.NewRow();
                     FillRow(row, _inFileRecord);
                     table.Rows.Add(row);
-
-                    if (_inFileRecord.Point == 8331)
-                    {
-                        float val1 = _inFileRecord.TiValue;
-                        float val2 = 7.35027E-40f;
-                    }
                 }
             }
             finally
@@ -1001,7 +991,7 @@ namespace AppNs
             row["FlagsHi"] = (short)record.FlagsHi;
             // Magnitudes below this threshold, including negative ones, are written as exactly 0.
             // Anything at or above it is copied unchanged.
-            if (Math.Abs(record.TiValue) < 7.350273E-38f)
+            if (Math.Abs(record.TiValue) < Utils.MySqlSingleEpsilon)
                 row["ValueXxx"] = 0f;
             else
                 row["ValueXxx"] = record.TiValue;
@@ -1040,10 +1030,7 @@ namespace AppNs
             DataTable table = new DataTable();
             table.Columns.Add("ValueXxx", typeof(float));
 
-            double d = 7.350273E-40;
-            float f1 = 7.35027E-40f;
-            float f2 = 7.350273E-38f;
-            table.Rows.Add(new object[] { 7.350273E-38f });
+            table.Rows.Add(new object[] { Utils.MySqlSingleEpsilon });
 
             SqlConnection connection = new SqlConnection(_infr.AppSettings.ConnectionString);
             try
@@ -1055,7 +1042,6 @@ namespace AppNs
                 sb.AppendLine("([ValueXxx] [real] NOT NULL)");
 
                 CreateTemporaryTable(connection, "#test", sb.ToString());
-                bool t = true;
 
                 // With no column mappings, columns are matched by position. This works here
                 // because both sides have the single column ValueXxx.
