@@ -84,8 +84,8 @@ namespace AppNs
 							// Schema filter: any catalog, owner dbo, table TagsTI. The server compares
 							// a column restriction as a whole name, so the columns whose names start
 							// with "Flags" are picked here.
-							string[] Restrictions = { null, "dbo", "TagsTI", null };
-							DataTable columns = sc.GetSchema("Columns", Restrictions);
+							string[] restrictions = { null, "dbo", "TagsTI", null };
+							DataTable columns = sc.GetSchema("Columns", restrictions);
 
 							foreach (DataRow column in columns.Rows)
 							{

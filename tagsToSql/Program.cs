@@ -44,7 +44,7 @@ namespace AppNs
 			var args=Environment.GetCommandLineArgs();
 			var exeName = args[0];
 			exeName = Path.GetFileNameWithoutExtension(exeName);
-			Console.WriteLine($"Загрузка dtmx-файлов в SQL БД");
+			Console.WriteLine("Загрузка dtmx-файлов в SQL БД");
 		}
 
 

@@ -21,13 +21,13 @@ namespace AppNs
 
             try
             {
-                string[] pp = new string[args.Length + 1];
+                string[] argv = new string[args.Length + 1];
                 // Slot 0 gets the executable path so the argument array is shaped like a native
                 // argv, with the real arguments shifted to start at index 1.
-                pp[0] = Assembly.GetEntryAssembly().Location;
-                args.CopyTo(pp, 1);
+                argv[0] = Assembly.GetEntryAssembly().Location;
+                args.CopyTo(argv, 1);
 
-                app.RunApp(pp);
+                app.RunApp(argv);
             }
             catch (Exception exc)
             {
@@ -101,8 +101,8 @@ namespace AppNs
 
         string _tmcPipeName;
         TRACE_ITEM_STORAGE _tis;
-        IntPtr _buff1 = IntPtr.Zero;
-        IntPtr _buff2 = IntPtr.Zero;
+        IntPtr _nameBuffer = IntPtr.Zero;
+        IntPtr _descriptionBuffer = IntPtr.Zero;
         uint hStartEvent, hStopEvent;
 
         internal void RunApp(string[] pArgs)
@@ -116,18 +116,18 @@ namespace AppNs
 
             try
             {
-                RunAppX(pArgs);
+                RegisterAndRun(pArgs);
             }
             finally
             {
                 // The two strings stay allocated for the whole run because they were passed to
-                // strac_AllocServer, and they are freed only after RunAppX has returned or thrown.
-                if(_buff1 != IntPtr.Zero) Marshal.FreeCoTaskMem(_buff1);
-                if(_buff2 != IntPtr.Zero) Marshal.FreeCoTaskMem(_buff2);
+                // strac_AllocServer, and they are freed only after RegisterAndRun has returned or thrown.
+                if(_nameBuffer != IntPtr.Zero) Marshal.FreeCoTaskMem(_nameBuffer);
+                if(_descriptionBuffer != IntPtr.Zero) Marshal.FreeCoTaskMem(_descriptionBuffer);
             }
         }
 
-        void RunAppX(string[] pArgs)
+        void RegisterAndRun(string[] pArgs)
         {
             try
             {
@@ -145,10 +145,10 @@ namespace AppNs
                 //Windows GUI for task execution status
                 CfShare.strac_SetConsoleDebug(false);
                 _tis = new TRACE_ITEM_STORAGE();
-                _buff1 = Marshal.StringToCoTaskMemAnsi("Tag files to SQL");
-                _buff2 = Marshal.StringToCoTaskMemAnsi(", TM Server >> SQL");
+                _nameBuffer = Marshal.StringToCoTaskMemAnsi("Tag files to SQL");
+                _descriptionBuffer = Marshal.StringToCoTaskMemAnsi(", TM Server >> SQL");
                 bool got = CfShare.strac_AllocServer(ref _tis,
-                   Win32.GetCurrentProcessId(), 0, _buff1, _buff2);
+                   Win32.GetCurrentProcessId(), 0, _nameBuffer, _descriptionBuffer);
                 if(!got)
                     ThrowError("!strac_AllocServer");
 
@@ -183,7 +183,7 @@ namespace AppNs
 
                 try
                 {
-                    RunAppXX();
+                    StartLoader();
                     RunMainCycle();
 
                     int procId = Process.GetCurrentProcess().Id;
@@ -212,7 +212,7 @@ namespace AppNs
             }
         }
 
-        void RunAppXX()
+        void StartLoader()
         {
             //Instantiate services
             SqlConnectionProvider scp = new SqlConnectionProvider();

@@ -23,31 +23,31 @@ namespace AppNs
 			_tmcPipeName = pArgs[1];
 			try 
 			{
-				RunAppX(pArgs);
+				RegisterAndRun(pArgs);
 			}
 			finally 
 			{
-				// Both names are allocated with StringToCoTaskMemAnsi inside RunAppX, so they are
+				// Both names are allocated with StringToCoTaskMemAnsi inside RegisterAndRun, so they are
 				// freed here even when registration throws or is only partly done.
-				if(_buff1 != IntPtr.Zero)
-					Marshal.FreeCoTaskMem(_buff1);
+				if(_nameBuffer != IntPtr.Zero)
+					Marshal.FreeCoTaskMem(_nameBuffer);
 
-				if(_buff2 != IntPtr.Zero)
-					Marshal.FreeCoTaskMem(_buff2);
+				if(_descriptionBuffer != IntPtr.Zero)
+					Marshal.FreeCoTaskMem(_descriptionBuffer);
 			}
 		}
 			
-		private void RunAppX(string[] pArgs)
+		private void RegisterAndRun(string[] pArgs)
 		{
 			try
 			{
 				CfShare.strac_SetConsoleDebug(false);			// Запрет вывода трассы в консоль
 				_tis = new TRACE_ITEM_STORAGE();
 
-				_buff1 = Marshal.StringToCoTaskMemAnsi("TestTask");
-				_buff2 = Marshal.StringToCoTaskMemAnsi(", TestTask");
+				_nameBuffer = Marshal.StringToCoTaskMemAnsi("TestTask");
+				_descriptionBuffer = Marshal.StringToCoTaskMemAnsi(", TestTask");
 
-				bool b = CfShare.strac_AllocServer( ref _tis, Win32.GetCurrentProcessId(), 0u, _buff1, _buff2 );
+				bool b = CfShare.strac_AllocServer( ref _tis, Win32.GetCurrentProcessId(), 0u, _nameBuffer, _descriptionBuffer );
 
 				if( ! b )
 					throw new Exception( "!strac_AllocServer" );
@@ -125,8 +125,8 @@ namespace AppNs
 
 		private TRACE_ITEM_STORAGE _tis;
 
-		private IntPtr _buff1 = IntPtr.Zero;
-		private IntPtr _buff2 = IntPtr.Zero;
+		private IntPtr _nameBuffer = IntPtr.Zero;
+		private IntPtr _descriptionBuffer = IntPtr.Zero;
 		private uint hStartEvent;
 		private uint hStopEvent;
 	}

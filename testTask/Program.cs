@@ -13,23 +13,17 @@ namespace AppNs
 
             try
             {
-                try
-                {
-                    // One slot longer than args so index 0 can hold the executable path, as a
-                    // native argv would.
-                    string[] _newArgs = new string[args.Length + 1];
-                    _newArgs[0] = Assembly.GetEntryAssembly().Location;  // Для аргументов - первым сделать исполняемый файл
-                    args.CopyTo( _newArgs, 1 );
-                    ai.RunApp( _newArgs );
-                }
-                catch (Exception exc)
-                {
-                    CfShare.e_printf(ExceptionFns.ParseException(exc, true) + "\n");
-                    Environment.ExitCode = 1;
-                }
+                // One slot longer than args so index 0 can hold the executable path, as a
+                // native argv would.
+                string[] newArgs = new string[args.Length + 1];
+                newArgs[0] = Assembly.GetEntryAssembly().Location;  // Для аргументов - первым сделать исполняемый файл
+                args.CopyTo( newArgs, 1 );
+                ai.RunApp( newArgs );
             }
-            finally
+            catch (Exception exc)
             {
+                CfShare.e_printf(ExceptionFns.ParseException(exc, true) + "\n");
+                Environment.ExitCode = 1;
             }
         }
     }
